@@ -9,10 +9,7 @@ using System.Threading;
 using Akka.Actor;
 using Akka.Util.Internal;
 using NationalInstruments.Skyline.AkkaUtilities;
-using NationalInstruments.Skyline.AkkaUtilities.Interfaces;
 using NationalInstruments.Skyline.MessageBus;
-using NationalInstruments.Skyline.MessageBus.Generated;
-using NationalInstruments.Skyline.MessageBus.Interfaces;
 using NationalInstruments.Skyline.ServiceManager.DataObjects;
 using NationalInstruments.Skyline.ServiceManager.Helpers;
 using NationalInstruments.Skyline.ServiceManagerShell;
@@ -27,6 +24,7 @@ using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Utilities.IO;
 using Org.BouncyCastle.Utilities.IO.Pem;
 using ManagedServiceBase = NationalInstruments.Skyline.SkylineUtilities.ManagedServiceBase;
+using PemWriter = Org.BouncyCastle.OpenSsl.PemWriter;
 
 namespace NationalInstruments.Skyline.ServiceManager.Actors
 {

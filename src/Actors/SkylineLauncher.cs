@@ -10,7 +10,6 @@ using Akka.Actor;
 using NationalInstruments.Skyline.AkkaUtilities;
 using NationalInstruments.Skyline.MessageBus;
 using NationalInstruments.Skyline.ServiceManager.DataObjects;
-using NationalInstruments.Skyline.ServiceManager.Messages.ServiceLauncherMessages;
 using NationalInstruments.Skyline.SkylineMessageLibrary.MessageObjects;
 using NationalInstruments.Skyline.SkylineMessageLibrary.ServiceManagerMessages;
 using NationalInstruments.Skyline.SkylineMessageLibrary.ServiceMessages;

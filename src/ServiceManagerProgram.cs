@@ -1,0 +1,47 @@
+using System.Threading;
+using Akka.Actor;
+using NationalInstruments.Skyline.MessageBus;
+using NationalInstruments.Skyline.ServiceManager.Helpers;
+using NationalInstruments.Skyline.SkylineUtilities;
+
+namespace NationalInstruments.Skyline.ServiceManager
+{
+   /// <summary>
+   /// Runs the actor tree rooted at the service manager until the manager has stopped.
+   /// </summary>
+   internal class ServiceManagerProgram : IServiceManagerProgram
+   {
+      private readonly ManualResetEvent _stopEvent = new ManualResetEvent(false);
+      private ActorSystem _actorSystem;
+
+      public ServiceManagerProgramExitCode Run(bool impersonate)
+      {
+         Start(null);
+         _stopEvent.WaitOne();
+         _actorSystem.Terminate().Wait();
+         return ServiceManagerProgramExitCode.Success;
+      }
+
+      public void Start(string[] args)
+      {
+         // Services and clients reach the manager of a node through this queue.
+         SkylineGateway.QueueName = SkylineGateway.ServiceManagerQueueName(ManagedServiceBase.NodeName);
+         _actorSystem = ActorSystem.Create("SkylineServiceManager", "akka.loglevel = WARNING\nakka.log-dead-letters = off");
+         _actorSystem.ActorOf(Props.Create(() => new Actors.ServiceManager(_stopEvent)), Actors.ServiceManager.ModuleName);
+      }
+
+      /// <summary>Ending the shell starts the manager's own shutdown.</summary>
+      public void Stop()
+      {
+         _actorSystem.ActorSelection(ActorPaths.ServiceManagerShell.Path).Tell(PoisonPill.Instance);
+      }
+
+      public void Suspend()
+      {
+      }
+
+      public void ResumeSuspend()
+      {
+      }
+   }
+}
