@@ -65,10 +65,10 @@ namespace NationalInstruments.Skyline.ServiceManager.Tests
          return Send("SvcMgrGetServiceInfoSnapshotRequest", new { }, manager.NodeName).Single()["Services"].Cast<JObject>().ToList();
       }
 
-      /// <summary>Instances of a service in the snapshot that are in the state (IDLE for running).</summary>
+      /// <summary>Local instances of a service in the snapshot that are in the state (IDLE for running).</summary>
       public static List<JObject> Instances(ManagerProcess manager, string name, string state = "IDLE")
       {
-         return Snapshot(manager).Where(i => (string)i["Name"] == name && (string)i["ServiceState"] == state).ToList();
+         return Snapshot(manager).Where(i => (string)i["NodeName"] == manager.NodeName && (string)i["Name"] == name && (string)i["ServiceState"] == state).ToList();
       }
    }
 }

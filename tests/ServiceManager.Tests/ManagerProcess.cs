@@ -87,6 +87,7 @@ namespace NationalInstruments.Skyline.ServiceManager.Tests
          _process.Start();
          _process.BeginOutputReadLine();
          _process.BeginErrorReadLine();
+         Xunit.Assert.True(WaitUntil(() => Bus.Send("SvcMgrGetServiceInfoSnapshotRequest", new { }, NodeName, seconds: 1).Count > 0, 30));
          return this;
       }
 
@@ -124,8 +125,8 @@ namespace NationalInstruments.Skyline.ServiceManager.Tests
          if (!_process.WaitForExit(45000))
          {
             _process.Kill(true);
+            _process.WaitForExit(5000);
          }
-         _process.WaitForExit();
          return _process.ExitCode;
       }
 

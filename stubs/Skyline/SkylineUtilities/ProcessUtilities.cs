@@ -1,7 +1,7 @@
 // Stand-in for the maker's utilities library (not served by any registry): starting a service
-// process suspended, under the manager's account or another one, resuming it, and asking it to
-// end, done with Linux signals. The process stops itself (SIGSTOP) before it runs the program,
-// so nothing of the program runs until it is resumed (SIGCONT).
+// process suspended, under the manager's account or another one, resuming it, asking it to end,
+// done with Linux signals, and ending the registered ones with the manager. The process stops
+// itself (SIGSTOP) before it runs the program, so nothing of it runs until resumed (SIGCONT).
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -13,8 +13,8 @@ namespace NationalInstruments.Skyline.SkylineUtilities
 {
    public static class ProcessUtilities
    {
-      private const int SigStop = 19;
       private const int SigCont = 18;
+      private static readonly Dictionary<IntPtr, int> ProcessIds = new Dictionary<IntPtr, int>();
 
       /// <summary>The account that impersonated starts run under: SKYLINE_LAUNCHER_USER, else nobody.</summary>
       public static string ImpersonatedUserName => Environment.GetEnvironmentVariable("SKYLINE_LAUNCHER_USER") ?? "nobody";
@@ -65,6 +65,10 @@ namespace NationalInstruments.Skyline.SkylineUtilities
          }
 
          var process = Process.Start(startInfo);
+         lock (ProcessIds)
+         {
+            ProcessIds[process.Handle] = process.Id;
+         }
          // Wait until the process has stopped itself, so that a resume cannot come first.
          var deadline = DateTime.UtcNow.AddSeconds(10);
          while (!process.HasExited && !IsStopped(process.Id) && DateTime.UtcNow < deadline)
@@ -74,16 +78,36 @@ namespace NationalInstruments.Skyline.SkylineUtilities
          return process;
       }
 
+      internal static int ProcessIdOf(IntPtr processHandle)
+      {
+         lock (ProcessIds)
+         {
+            return ProcessIds[processHandle];
+         }
+      }
+
       private static bool IsStopped(int processId)
+      {
+         return Stat(processId)?[0] == "T";
+      }
+
+      internal static int ParentOf(int processId)
+      {
+         var stat = Stat(processId);
+         return stat == null ? 0 : int.Parse(stat[1]);
+      }
+
+      /// <summary>The fields of /proc/[pid]/stat after the command name, null once the process is gone.</summary>
+      private static string[] Stat(int processId)
       {
          try
          {
             var stat = File.ReadAllText($"/proc/{processId}/stat");
-            return stat.Substring(stat.LastIndexOf(')') + 2, 1) == "T";
+            return stat.Substring(stat.LastIndexOf(')') + 2).Split(' ');
          }
          catch (IOException)
          {
-            return false;
+            return null;
          }
       }
    }
@@ -100,15 +124,37 @@ namespace NationalInstruments.Skyline.SkylineUtilities
    }
 
    /// <summary>
-   /// Stand-in: the real monitor puts the service processes in a job object so that they end with
-   /// the manager. Linux has no job objects; the manager stops its services when it shuts down.
+   /// Ends the registered service processes that are still running when the manager's process
+   /// exits, as a job object does on Windows.
    /// </summary>
    public sealed class ProcessMonitor
    {
+      private const int SigKill = 9;
+      private readonly List<int> _processIds = new List<int>();
+
+      private ProcessMonitor()
+      {
+         AppDomain.CurrentDomain.ProcessExit += (sender, e) => EndProcesses();
+      }
+
       public static ProcessMonitor Instance { get; } = new ProcessMonitor();
 
       public void AddProcess(IntPtr processHandle)
       {
+         lock (_processIds)
+         {
+            _processIds.Add(ProcessUtilities.ProcessIdOf(processHandle));
+         }
+      }
+
+      private void EndProcesses()
+      {
+         lock (_processIds)
+         {
+            // Only processes that are still this process's children: an ended one's id may be reused.
+            _processIds.FindAll(id => ProcessUtilities.ParentOf(id) == Environment.ProcessId)
+               .ForEach(id => NativeMethods.kill(id, SigKill));
+         }
       }
    }
 
