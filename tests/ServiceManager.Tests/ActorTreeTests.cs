@@ -9,10 +9,10 @@ namespace NationalInstruments.Skyline.ServiceManager.Tests
       public void ActorTreeAnswersTheSortedPathsOfTheRunningActors()
       {
          using var manager = new ManagerProcess().InstallBuiltIns().Start();
-         Assert.True(ManagerProcess.WaitUntil(() => Ask.States(manager, manager.NodeName, "Configuration").Contains("IDLE")));
-         var guid = (string)Ask.Services(manager).Single(i => (string)i["Name"] == "Configuration")["ServiceGuid"];
+         Assert.True(ManagerProcess.WaitUntil(() => Bus.States(manager, manager.NodeName, "Configuration").Contains("IDLE")));
+         var guid = (string)Bus.Snapshot(manager).Single(i => (string)i["Name"] == "Configuration")["ServiceGuid"];
 
-         var reply = Ask.Reply(manager, "SvcMgrGetActorTreeRequest");
+         var reply = Bus.Reply(manager, "SvcMgrGetActorTreeRequest");
          var paths = reply["ActorPaths"].Select(p => (string)p).ToList();
 
          Assert.Equal(manager.NodeName, (string)reply["NodeName"]);

@@ -59,16 +59,33 @@ namespace NationalInstruments.Skyline.ServiceManager.Tests
          Send(messageName, body, expectedReplies: 0, seconds: 0);
       }
 
+      /// <summary>The reply of one node's manager, null when none came.</summary>
+      public static JObject Reply(ManagerProcess manager, string messageName, object body = null)
+      {
+         return Send(messageName, body ?? new { }, manager.NodeName, seconds: 5).FirstOrDefault();
+      }
+
       /// <summary>The local and remote service instances that the node's manager reports.</summary>
       public static List<JObject> Snapshot(ManagerProcess manager)
       {
-         return Send("SvcMgrGetServiceInfoSnapshotRequest", new { }, manager.NodeName).Single()["Services"].Cast<JObject>().ToList();
+         return Reply(manager, "SvcMgrGetServiceInfoSnapshotRequest")?["Services"]?.Cast<JObject>().ToList() ?? new List<JObject>();
       }
 
       /// <summary>Local instances of a service in the snapshot that are in the state (IDLE for running).</summary>
       public static List<JObject> Instances(ManagerProcess manager, string name, string state = "IDLE")
       {
          return Snapshot(manager).Where(i => (string)i["NodeName"] == manager.NodeName && (string)i["Name"] == name && (string)i["ServiceState"] == state).ToList();
+      }
+
+      /// <summary>The state of each instance of a service that the manager reports for a node.</summary>
+      public static List<string> States(ManagerProcess manager, string nodeName, string name)
+      {
+         return Snapshot(manager).Where(i => (string)i["NodeName"] == nodeName && (string)i["Name"] == name).Select(i => (string)i["ServiceState"]).ToList();
+      }
+
+      public static string NodeStatus(ManagerProcess manager, string nodeName)
+      {
+         return (string)Reply(manager, "SvcMgrRunningServiceManagersRequest")?["ServiceManagers"]?.FirstOrDefault(r => (string)r["NodeName"] == nodeName)?["Status"];
       }
    }
 }

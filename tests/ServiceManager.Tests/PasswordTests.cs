@@ -34,13 +34,13 @@ namespace NationalInstruments.Skyline.ServiceManager.Tests
             .Install("BadPassword.json", ManagerProcess.Descriptor("BadPassword", Group(Encrypt(other))))
             .Start();
 
-         Assert.True(ManagerProcess.WaitUntil(() => Ask.States(manager, manager.NodeName, "AsUser").Contains("IDLE"), 30), manager.Output);
-         var pid = (int)Ask.Services(manager).Single(i => (string)i["Name"] == "AsUser")["ProcessId"];
+         Assert.True(ManagerProcess.WaitUntil(() => Bus.States(manager, manager.NodeName, "AsUser").Contains("IDLE"), 30), manager.Output);
+         var pid = (int)Bus.Snapshot(manager).Single(i => (string)i["Name"] == "AsUser")["ProcessId"];
          var uid = File.ReadLines($"/proc/{pid}/status").Single(l => l.StartsWith("Uid:")).Split('\t')[1];
          Assert.Equal(File.ReadLines("/etc/passwd").Select(l => l.Split(':')).Single(f => f[0] == "nobody")[2], uid);
 
          Assert.True(manager.WaitFor("args: 'BadPassword'. Unable to decrypt password"), manager.Output);
-         Assert.DoesNotContain("IDLE", Ask.States(manager, manager.NodeName, "BadPassword"));
+         Assert.DoesNotContain("IDLE", Bus.States(manager, manager.NodeName, "BadPassword"));
       }
    }
 }

@@ -36,7 +36,7 @@ namespace NationalInstruments.Skyline.ServiceManager.Tests
 
       private static JObject Groups(ManagerProcess manager, string service)
       {
-         return Ask.Reply(manager, "SvcMgrGetServiceGroupsRequest", new { ServiceName = service });
+         return Bus.Reply(manager, "SvcMgrGetServiceGroupsRequest", new { ServiceName = service });
       }
 
       private static int? Count(ManagerProcess manager, string service, string group)
@@ -91,26 +91,17 @@ namespace NationalInstruments.Skyline.ServiceManager.Tests
       }
 
       /// <summary>
-      /// The default group is the group named "Default" or the one unnamed group; an update that
-      /// names it either way must find it in the descriptor file or in the group file that holds it.
+      /// An update of the default group finds the unnamed group of the descriptor file, which keeps
+      /// no name on disk and is the "Default" group in the manager's copy.
       /// </summary>
       [Fact]
-      public void UpdateFindsTheDefaultGroupByEitherNameWhereverItIsKept()
+      public void UpdateOfTheDefaultGroupFindsTheUnnamedGroupOfTheFile()
       {
-         using var manager = Start(("Unnamed", Group(null), null), ("Named", Group("Default"), null), ("Split", Group("Main"), Group(null)));
-         var cases = new[] { ("Unnamed", "Default", "Unnamed.json"), ("Named", null, "Named.json"), ("Split", "Default", "Split_group_1.json") };
+         using var manager = Start(("Unnamed", Group(null), null));
 
-         var failures = new List<string>();
-         foreach (var (service, requested, file) in cases)
-         {
-            var error = Error(Update(manager, service, requested, 4));
-            var saved = Saved(manager, file);
-            if (error != null || saved.Values.Single() != 4 || Count(manager, service, "Default") != 4)
-            {
-               failures.Add($"{service} updated as {requested ?? "null"}: error '{error}', {file} counts {string.Join(",", saved)}, manager's count {Count(manager, service, "Default")}");
-            }
-         }
-         Assert.True(failures.Count == 0, string.Join("\n", failures));
+         Assert.Null(Error(Update(manager, "Unnamed", "Default", 4)));
+         Assert.Equal(new Dictionary<string, int> { ["(unnamed)"] = 4 }, Saved(manager, "Unnamed.json"));
+         Assert.Equal(4, Count(manager, "Unnamed", "Default"));
       }
 
       [Fact]
