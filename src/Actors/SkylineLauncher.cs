@@ -327,13 +327,13 @@ namespace NationalInstruments.Skyline.ServiceManager.Actors
         }
 
         /// <summary>
-        /// This only sets a flag that changes the exit message. The empty reply lets a waiting Ask
-        /// complete.
+        /// This only sets a flag that changes the exit message. The reply, Done, lets a waiting Ask
+        /// complete; a null reply would be refused by an actor sender and restart this one.
         /// </summary>
         private void Handle(ServiceLauncher.ServiceUnavailableRequest request)
         {
             _serviceUnavailable = true;
-            Sender.Tell(null, Self);
+            Sender.Tell(Akka.Done.Instance, Self);
         }
 
         protected override void Dispose(bool disposing)
