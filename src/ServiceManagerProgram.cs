@@ -24,8 +24,10 @@ namespace NationalInstruments.Skyline.ServiceManager
 
       public void Start(string[] args)
       {
-         // Services and clients reach the manager of a node through this queue.
+         // Services and clients reach the manager of a node through this queue; without the bus
+         // the manager can do nothing, so a broker that cannot be reached ends the start here.
          SkylineGateway.QueueName = SkylineGateway.ServiceManagerQueueName(ManagedServiceBase.NodeName);
+         _ = SkylineGateway.Instance;
          _actorSystem = ActorSystem.Create("SkylineServiceManager", "akka.loglevel = WARNING\nakka.log-dead-letters = off");
          _actorSystem.ActorOf(Props.Create(() => new Actors.ServiceManager(_stopEvent)), Actors.ServiceManager.ModuleName);
       }

@@ -87,7 +87,11 @@ namespace NationalInstruments.Skyline.ServiceManager.Tests
          _process.Start();
          _process.BeginOutputReadLine();
          _process.BeginErrorReadLine();
-         Xunit.Assert.True(WaitUntil(() => Bus.Send("SvcMgrGetServiceInfoSnapshotRequest", new { }, NodeName, seconds: 1).Count > 0, 30));
+         if (!WaitUntil(() => Bus.Send("SvcMgrGetServiceInfoSnapshotRequest", new { }, NodeName, seconds: 1).Count > 0, 30))
+         {
+            _process.Kill(true);
+            Xunit.Assert.Fail("The manager does not answer:\n" + Output);
+         }
          return this;
       }
 
