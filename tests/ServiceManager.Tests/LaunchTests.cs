@@ -33,8 +33,8 @@ namespace NationalInstruments.Skyline.ServiceManager.Tests
          string Group(string arguments) => "[{\"StartMode\": \"Keep\", \"DefaultInstanceCount\": 1, \"EnvironmentVariables\": {\"GREETING\": \"hello\"}, " +
                                             $"\"Properties\": {{\"LauncherFileName\": \"/bin/sh\", \"LauncherArguments\": \"{arguments}\"}}}}]";
          using var manager = new ManagerProcess().InstallBuiltIns()
-            .Install("Launched.json", ManagerProcess.Descriptor("Launched", Group($"-c \\\"echo $GREETING launcher > {output}.1; sleep 60\\\""), startType: "Launcher"))
-            .Install("Masqueraded.json", ManagerProcess.Descriptor("Masqueraded", Group($"-c 'echo $GREETING $SKYLINE_SERVICE_GUID > {output}.2; sleep 60'")))
+            .Install("Launched.json", ManagerProcess.Descriptor("Launched", Group($"-c \\\"echo $GREETING launcher > {output}.1; exec sleep 60\\\""), startType: "Launcher"))
+            .Install("Masqueraded.json", ManagerProcess.Descriptor("Masqueraded", Group($"-c 'echo $GREETING $SKYLINE_SERVICE_GUID > {output}.2; exec sleep 60'")))
             .Install("Other.json", "{\"ServiceDescriptor\": {\"Name\": \"Other\", \"Version\": \"1.0.0\", \"ServiceGroups\": " + ManagerProcess.Keep(1) + "}}")
             .Start();
 

@@ -27,10 +27,6 @@ namespace NationalInstruments.Skyline.MessageBus
 
    public abstract class ResponseMessage : MessageBase
    {
-      protected ResponseMessage()
-      {
-      }
-
       protected ResponseMessage(MessageBase request)
       {
          ReplyTo = request.ReplyTo;
@@ -64,10 +60,6 @@ namespace NationalInstruments.Skyline.MessageBus
    /// <summary>The answer to a routed message.</summary>
    public class GenericResponse : ResponseMessage
    {
-      public GenericResponse()
-      {
-      }
-
       public GenericResponse(MessageBase request, Error error) : base(request, error)
       {
       }
