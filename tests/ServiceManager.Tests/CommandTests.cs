@@ -28,7 +28,7 @@ namespace NationalInstruments.Skyline.ServiceManager.Tests
       }
 
       [Fact]
-      public void StopOneServiceByProcessIdOrGuidStopsOrKillsItAndReportsAnUnknownOne()
+      public void StopOneServiceByProcessIdOrGuidStopsOrKillsItUntilAllServicesAreStartedAgain()
       {
          using var manager = new ManagerProcess().InstallBuiltIns().Install("Pair.json", ManagerProcess.Descriptor("Pair", ManagerProcess.Keep(2))).Start();
          Assert.True(ManagerProcess.WaitUntil(() => Bus.Instances(manager, "Pair").Count == 2));
@@ -45,6 +45,9 @@ namespace NationalInstruments.Skyline.ServiceManager.Tests
          Assert.True(manager.WaitFor($"Service {manager.NodeName} - Pair killed"));
          Thread.Sleep(2000);
          Assert.Empty(Bus.Instances(manager, "Pair"));
+
+         Bus.Broadcast("SvcMgrStartServicesBroadcast", new { AllServices = true, AllNodes = true });
+         Assert.True(ManagerProcess.WaitUntil(() => Bus.Instances(manager, "Pair").Count == 2));
       }
 
       [Fact]
