@@ -1,3 +1,4 @@
+using System;
 using System.Threading;
 using Akka.Actor;
 using NationalInstruments.Skyline.MessageBus;
@@ -16,7 +17,15 @@ namespace NationalInstruments.Skyline.ServiceManager
 
       public ServiceManagerProgramExitCode Run(bool impersonate)
       {
-         Start(null);
+         try
+         {
+            Start(null);
+         }
+         catch (Exception ex)
+         {
+            Console.Error.WriteLine($"Service Manager on node '{ManagedServiceBase.NodeName}' cannot start: {ex.Message}");
+            return ServiceManagerProgramExitCode.Error;
+         }
          _stopEvent.WaitOne();
          _actorSystem.Terminate().Wait();
          return ServiceManagerProgramExitCode.Success;

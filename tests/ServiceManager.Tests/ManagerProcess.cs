@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -126,11 +127,18 @@ namespace NationalInstruments.Skyline.ServiceManager.Tests
       public int Stop()
       {
          kill(_process.Id, 2);
-         if (!_process.WaitForExit(45000))
+         return WaitForExit(45000);
+      }
+
+      /// <summary>The exit code of a manager that ends by itself; one that does not is killed.</summary>
+      public int WaitForExit(int milliseconds = 30000)
+      {
+         if (!_process.WaitForExit(milliseconds))
          {
             _process.Kill(true);
-            _process.WaitForExit(5000);
          }
+         // The timed wait returns before the last console lines are read; this one waits for them.
+         Task.Run(() => _process.WaitForExit()).Wait(5000);
          return _process.ExitCode;
       }
 

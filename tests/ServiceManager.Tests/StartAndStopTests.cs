@@ -27,5 +27,16 @@ namespace NationalInstruments.Skyline.ServiceManager.Tests
          Assert.Contains($"Service Manager on node '{manager.NodeName}' is shutting down", manager.Output);
          Assert.True(service.HasExited);
       }
+
+      [Fact]
+      public void ASecondManagerForTheSameNodeEndsWithTheErrorExitCode()
+      {
+         using var manager = new ManagerProcess().Start();
+         using var second = new ManagerProcess(manager.NodeName, manager.DataDirectory + "-second").Start();
+
+         Assert.Equal(1, second.WaitForExit());
+         Assert.Contains($"Service Manager on node '{manager.NodeName}' cannot start: ", second.Output);
+         Assert.DoesNotContain("Unhandled exception", second.Output);
+      }
    }
 }
