@@ -183,10 +183,11 @@ namespace NationalInstruments.Skyline.ServiceManager.Actors
       {
         var currGroupFileContents = File.ReadAllText(groupFile);
         string groupHash = Sha1Hash(Encoding.UTF8.GetBytes(currGroupFileContents));
-        // A group file holding JSON null deserializes to null, and AddRange then throws
-        // ArgumentNullException, which is not a JsonException and fails the whole load.
-        var serviceGroups = JsonConvert.DeserializeObject<List<ServiceGroup>>(currGroupFileContents, _serializerSettings);
+        // A group file holding JSON null adds no groups, and a descriptor without ServiceGroups
+        // takes its groups from its group files.
+        var serviceGroups = JsonConvert.DeserializeObject<List<ServiceGroup>>(currGroupFileContents, _serializerSettings) ?? new List<ServiceGroup>();
 
+        serviceDescription.ServiceDescriptor.ServiceGroups = serviceDescription.ServiceDescriptor.ServiceGroups ?? new List<ServiceGroup>();
         serviceDescription.ServiceDescriptor.ServiceGroups.AddRange(serviceGroups);
         // Hash becomes the descriptor's own hash followed by each group file's hash in sorted
         // order, so an edit to any group file changes it, and so does adding, removing or renaming
@@ -207,6 +208,11 @@ namespace NationalInstruments.Skyline.ServiceManager.Actors
       try
       {
         var serviceDescriptionFile = JsonConvert.DeserializeObject<ServiceDescriptorFile>(contents, _serializerSettings);
+        // An empty file, JSON null or {} holds no descriptor and is reported like malformed JSON.
+        if (serviceDescriptionFile?.ServiceDescriptor == null)
+        {
+          throw new JsonException("Property \"ServiceDescriptor\" must be set");
+        }
         serviceDescriptionFile.NodeName = ManagedServiceBase.NodeName;
         serviceDescriptionFile.FileName = fileInfo.FullName;
         serviceDescriptionFile.Hash = hash;

@@ -167,10 +167,10 @@ namespace NationalInstruments.Skyline.ServiceManager.Actors
             // This certainly shouldn't happen, but clean it up just in case. (MNG-13965)
             foreach (var groupFile in Directory.GetFiles(SkylinePathConstants.ServiceDescriptorsConfigurationDirectory,"*_group_*.json"))
             {
-                // Only the file name is looked up in the install folder root, so a group file that
-                // exists only in an install subdirectory is deleted here.
+                // Group files are copied flat from the install folder and its subdirectories, so the
+                // file name is looked up in all of them.
                 var possibleInstallFile = Path.Combine(SkylinePathConstants.ServiceDescriptorInstallationDirectory, Path.GetFileName(groupFile));
-                if (!File.Exists(possibleInstallFile))
+                if (!Directory.EnumerateFiles(SkylinePathConstants.ServiceDescriptorInstallationDirectory, Path.GetFileName(groupFile), SearchOption.AllDirectories).Any())
                 {
                     TraceLogger.Info($"Detected deleted install file {possibleInstallFile}");
                     File.Delete(groupFile);

@@ -388,8 +388,8 @@ namespace NationalInstruments.Skyline.ServiceManager.Actors
                 foreach (var serviceId in message.ServiceNames)
                 {
                     // A bare service name is accepted only by the default group; other groups must
-                    // be named as "service.group", and the part after the dot must match this
-                    // group's name.
+                    // be named as "service.group", and both parts must match this service and
+                    // group.
                     if (!serviceId.Contains("."))
                     {
                         // this is a name (no service group specified)
@@ -408,7 +408,7 @@ namespace NationalInstruments.Skyline.ServiceManager.Actors
                     else
                     {
                         var separated = serviceId.Split(".");
-                        if (separated.Length != 2 || separated[1] != _myServiceGroupName)
+                        if (separated.Length != 2 || separated[0] != _myName || separated[1] != _myServiceGroupName)
                         {
                             // a wrong named service is contained in the start message, ignore it
                             continue;

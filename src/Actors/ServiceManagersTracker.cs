@@ -27,6 +27,8 @@ namespace NationalInstruments.Skyline.ServiceManager.Actors
 
 		private readonly Dictionary<string, ServiceManagerPingRecord> _knownServiceManagers;
 
+		private readonly ICancelable _heartbeatTimer;
+
 		private class SendHeartbeatCmd
 		{
 		}
@@ -107,7 +109,14 @@ namespace NationalInstruments.Skyline.ServiceManager.Actors
 				Handle(m.ToSvcMgrRunningServiceManagersRequest());
 			});
 			// The first heartbeat is sent at once, with no initial delay.
-			Context.System.Scheduler.ScheduleTellRepeatedly(TimeSpan.Zero, TimeSpan.FromSeconds(5.0), Self, new SendHeartbeatCmd(), Self);
+			_heartbeatTimer = Context.System.Scheduler.ScheduleTellRepeatedlyCancelable(TimeSpan.Zero, TimeSpan.FromSeconds(5.0), Self, new SendHeartbeatCmd(), Self);
+		}
+
+		protected override void PostStop()
+		{
+			// A stopped or restarted actor's timer ends with it; a restart starts a new one.
+			_heartbeatTimer.Cancel();
+			base.PostStop();
 		}
 
 		private void Handle(SvcMgrHeartbeatBroadcast broadcast)

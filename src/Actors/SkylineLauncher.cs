@@ -257,6 +257,9 @@ namespace NationalInstruments.Skyline.ServiceManager.Actors
             catch (Exception e)
             {
                 _serviceLauncher.Tell(new ServiceLauncher.LaunchResult(false, ServiceLauncher.LaunchType.Launch, _serviceName, _serviceGroup.Name, _serviceGuid, 0, $"Failed to start process: '{applicationName}' args: '{processCommandLine}'. Exception Text: '{e.Message}'"));
+                // A process created before the failure is still suspended: end it and release it.
+                _process?.Kill();
+                _process?.Dispose();
                 _process = null;
                 Context.Stop(Self);
             }

@@ -21,6 +21,7 @@ namespace NationalInstruments.Skyline.ServiceManager.Tests
          Assert.True(ManagerProcess.WaitUntil(() => Bus.Instances(manager, "Foo").Count(i => (string)i["ServiceGroupName"] == "Extra") == 2), manager.Output);
          Assert.DoesNotContain(Bus.Instances(manager, "Foo"), i => (string)i["ServiceGroupName"] == "Default");
 
+         Bus.Broadcast("SvcMgrStartServicesBroadcast", new { NodeNames = new[] { manager.NodeName }, ServiceNames = new[] { "Bar.Extra" }, InstanceCount = 3 });
          Bus.Broadcast("SvcMgrStartServicesBroadcast", new { AllNodes = true, ServiceNames = new[] { "Foo" } });
          Assert.True(ManagerProcess.WaitUntil(() => Bus.Instances(manager, "Foo").Count(i => (string)i["ServiceGroupName"] == "Default") == 1));
          Thread.Sleep(2000);

@@ -52,6 +52,7 @@ namespace NationalInstruments.Skyline.ServiceManager.Tests
 
       public ManagerProcess Install(string fileName, string text)
       {
+         Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(InstallDirectory, fileName)));
          File.WriteAllText(Path.Combine(InstallDirectory, fileName), text);
          return this;
       }
