@@ -101,6 +101,7 @@ namespace NationalInstruments.Skyline.ServiceManager.Internal
                     // A failed launch reports process id 0; a failed attach reports the requested
                     // id.
                     _serviceLauncher.NotifyLaunchResult(new ServiceLauncher.LaunchResult(false, _launchType, _serviceName, _serviceGroup.Name, _serviceGuid, 0, e.Message));
+                    _executingProcess?.Dispose();
                     _executingProcess = null;
                     // The launcher drops this guid on failure, as it does after an exit.
                     _serviceLauncher.RemoveProcess(_serviceGuid);
@@ -130,6 +131,7 @@ namespace NationalInstruments.Skyline.ServiceManager.Internal
                 catch (ServiceLaunchException e)
                 {
                     _serviceLauncher.NotifyLaunchResult(new ServiceLauncher.LaunchResult(false, _launchType, _serviceName, _serviceGroup.Name, _serviceGuid, processId, e.Message));
+                    _executingProcess?.Dispose();
                     _executingProcess = null;
                     _serviceLauncher.RemoveProcess(_serviceGuid);
                 }

@@ -132,7 +132,7 @@ namespace NationalInstruments.Skyline.ServiceManager.Internal
             {
                 if(disposing)
                 {
-                    _process.Dispose();
+                    _process?.Dispose();
                 }
                 _disposed = true;
             }
