@@ -62,13 +62,12 @@ namespace NationalInstruments.Skyline.ServiceManager.Actors
             public string ServiceGuid { get; private set; }
             public bool StopRequested { get; private set; }
 
-            public ServiceHasStoppedNotification(string serviceName, string serviceGroupName, string serviceGuid, bool killRequested)
+            public ServiceHasStoppedNotification(string serviceName, string serviceGroupName, string serviceGuid, bool stopRequested)
             {
                 ServiceName = serviceName;
                 ServiceGroupName = serviceGroupName;
                 ServiceGuid = serviceGuid;
-                // The constructor argument is named killRequested but is stored as StopRequested.
-                StopRequested = killRequested;
+                StopRequested = stopRequested;
             }
         }
 

@@ -44,17 +44,14 @@ namespace NationalInstruments.Skyline.ServiceManager.Internal
          public string ServiceGroupName { get; private set; }
          public string ServiceGuid { get; private set; }
          public LaunchType LaunchType { get; private set; }
-         /// <summary>
-         /// Taken from the constructor's killRequested argument.
-         /// </summary>
          public bool StopRequested { get; private set; }
-         public ServiceHasStoppedNotification(string serviceName, string serviceGroupName, string serviceGuid, LaunchType launchType, bool killRequested)
+         public ServiceHasStoppedNotification(string serviceName, string serviceGroupName, string serviceGuid, LaunchType launchType, bool stopRequested)
          {
             ServiceName = serviceName;
             ServiceGroupName = serviceGroupName;
             ServiceGuid = serviceGuid;
             LaunchType = launchType;
-            StopRequested = killRequested;
+            StopRequested = stopRequested;
          }
       }
 
