@@ -109,7 +109,7 @@ namespace NationalInstruments.Skyline.ServiceManager.Actors
 				Handle(m.ToSvcMgrRunningServiceManagersRequest());
 			});
 			// The first heartbeat is sent at once, with no initial delay.
-			_heartbeatTimer = Context.System.Scheduler.ScheduleTellRepeatedlyCancelable(TimeSpan.Zero, TimeSpan.FromSeconds(5.0), Self, new SendHeartbeatCmd(), Self);
+			_heartbeatTimer = Context.System.Scheduler.ScheduleTellRepeatedlyCancelable(TimeSpan.Zero, TimeSpan.FromSeconds(HeartbeatIntervalInSeconds), Self, new SendHeartbeatCmd(), Self);
 		}
 
 		protected override void PostStop()
@@ -123,20 +123,20 @@ namespace NationalInstruments.Skyline.ServiceManager.Actors
 		{
 			// Our own broadcast also arrives here and is ignored, so this node is never tracked as
 			// its own peer.
-			if (!(broadcast.NodeName == ManagedServiceBase.NodeName))
+			if (broadcast.NodeName != ManagedServiceBase.NodeName)
 			{
-				if (_knownServiceManagers.TryGetValue(broadcast.NodeName, out var value))
+				if (_knownServiceManagers.TryGetValue(broadcast.NodeName, out var record))
 				{
 					// A resumed message is sent only on the tardy-to-active change, not on every
 					// heartbeat.
-					if (value.Tardy)
+					if (record.Tardy)
 					{
 						_serviceStateTracker.Tell(new ServiceManagerHeartbeatsResumed
 						{
 							NodeName = broadcast.NodeName
 						});
 					}
-					value.RefreshHeartbeat();
+					record.RefreshHeartbeat();
 				}
 				else
 				{
@@ -149,7 +149,7 @@ namespace NationalInstruments.Skyline.ServiceManager.Actors
 
 		private void Handle(SvcMgrRunningServiceManagersRequest message)
 		{
-			List<NodeStatusRecord> list = ( from kvp in _knownServiceManagers
+			List<NodeStatusRecord> records = ( from kvp in _knownServiceManagers
 				select new NodeStatusRecord
 				{
 					NodeName = kvp.Key,
@@ -158,13 +158,13 @@ namespace NationalInstruments.Skyline.ServiceManager.Actors
 				}).ToList();
 			// The local node is always reported as active with the current time, since it is not
 			// held in the dictionary.
-			list.Add(new NodeStatusRecord
+			records.Add(new NodeStatusRecord
 			{
 				NodeName = ManagedServiceBase.NodeName,
 				LastHeartbeatTime = DateTime.UtcNow,
 				Status = NodeStatus.Active
 			});
-			List<NodeStatusRecord> responses = (from s in list
+			List<NodeStatusRecord> responses = (from s in records
 				orderby s.NodeName
 				select s).ToList();
 			PublishResponse(new SvcMgrRunningServiceManagersResponse(message, responses));
@@ -173,23 +173,23 @@ namespace NationalInstruments.Skyline.ServiceManager.Actors
 		private void SendHeartbeatAndCheckForMissedHeartbeats()
 		{
 			PublishBroadcast(new SvcMgrHeartbeatBroadcast(ManagedServiceBase.NodeName));
-			List<string> list = new List<string>();
+			List<string> deadServiceManagers = new List<string>();
 			foreach (KeyValuePair<string, ServiceManagerPingRecord> knownServiceManager in _knownServiceManagers)
 			{
 				if (knownServiceManager.Value.Tardy)
 				{
 					// Peers already flagged tardy are checked only against the 600 second limit,
 					// so the missed-heartbeat message goes out once per silent spell.
-					if (DateTime.Now - knownServiceManager.Value.LastHeartbeatTime > TimeSpan.FromSeconds(600.0))
+					if (DateTime.Now - knownServiceManager.Value.LastHeartbeatTime > TimeSpan.FromSeconds(DeadAfterSeconds))
 					{
 						_serviceStateTracker.Tell(new ServiceManagerPresumedDead
 						{
 							NodeName = knownServiceManager.Key
 						});
-						list.Add(knownServiceManager.Key);
+						deadServiceManagers.Add(knownServiceManager.Key);
 					}
 				}
-				else if (DateTime.Now - knownServiceManager.Value.LastHeartbeatTime > TimeSpan.FromSeconds(15.0))
+				else if (DateTime.Now - knownServiceManager.Value.LastHeartbeatTime > TimeSpan.FromSeconds(TardyAfterSeconds))
 				{
 					_serviceStateTracker.Tell(new ServiceManagerMissedHeartbeats
 					{
@@ -200,7 +200,7 @@ namespace NationalInstruments.Skyline.ServiceManager.Actors
 			}
 			// Removal is deferred until after the loop because changing a Dictionary while
 			// enumerating it throws.
-			list.ForEach(delegate(string entry)
+			deadServiceManagers.ForEach(delegate(string entry)
 			{
 				_knownServiceManagers.Remove(entry);
 			});
