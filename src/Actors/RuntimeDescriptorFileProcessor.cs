@@ -132,28 +132,28 @@ namespace NationalInstruments.Skyline.ServiceManager.Actors
 		{
 			// SingleOrDefault throws if two files share the name TraceLogger, and a missing
 			// TraceLogger or Configuration file aborts the whole pass with MissingFieldException.
-			ServiceDescriptorFile serviceDescriptorFile = files.SingleOrDefault((ServiceDescriptorFile f) => f.ServiceDescriptor.Name == "TraceLogger");
-			Dependency dependency;
-			if (serviceDescriptorFile != null)
+			ServiceDescriptorFile traceLoggerFile = files.SingleOrDefault(f => f.ServiceDescriptor.Name == "TraceLogger");
+			Dependency traceLoggerDependency;
+			if (traceLoggerFile != null)
 			{
-				dependency = new Dependency
+				traceLoggerDependency = new Dependency
 				{
 					Name = "TraceLogger",
-					Version = serviceDescriptorFile.ServiceDescriptor.Version
+					Version = traceLoggerFile.ServiceDescriptor.Version
 				};
 			}
 			else
 			{
 				throw new MissingFieldException("Configuration file not found for TraceLogger");
 			}
-			ServiceDescriptorFile serviceDescriptorFile2 = files.SingleOrDefault((ServiceDescriptorFile f) => f.ServiceDescriptor.Name == "Configuration");
-			Dependency dependency2;
-			if (serviceDescriptorFile2 != null)
+			ServiceDescriptorFile configurationFile = files.SingleOrDefault(f => f.ServiceDescriptor.Name == "Configuration");
+			Dependency configurationDependency;
+			if (configurationFile != null)
 			{
-				dependency2 = new Dependency
+				configurationDependency = new Dependency
 				{
 					Name = "Configuration",
-					Version = serviceDescriptorFile2.ServiceDescriptor.Version
+					Version = configurationFile.ServiceDescriptor.Version
 				};
 			}
 			else
@@ -162,15 +162,15 @@ namespace NationalInstruments.Skyline.ServiceManager.Actors
 			}
 			// Configuration depends only on TraceLogger, and TraceLogger gets no added dependency,
 			// so the two built-ins never depend on each other in a loop.
-			serviceDescriptorFile2.ServiceDescriptor.DependsOn.Add(dependency);
+			configurationFile.ServiceDescriptor.DependsOn.Add(traceLoggerDependency);
 			( from f in files
 				where f.ServiceDescriptor.Name != "Configuration" && f.ServiceDescriptor.Name != "TraceLogger"
 				select f).ForEach(delegate(ServiceDescriptorFile f)
 			{
 				// Every other service gets both built-ins added on each pass; the files are read
 				// fresh each time, so the lists are not expected to grow across passes.
-				f.ServiceDescriptor.DependsOn.Add(dependency);
-				f.ServiceDescriptor.DependsOn.Add(dependency2);
+				f.ServiceDescriptor.DependsOn.Add(traceLoggerDependency);
+				f.ServiceDescriptor.DependsOn.Add(configurationDependency);
 			});
 		}
 
@@ -180,7 +180,7 @@ namespace NationalInstruments.Skyline.ServiceManager.Actors
 		private void ProcessNewDescriptorFiles(ImmutableList<ServiceDescriptorFile> justReadConfigFiles)
 		{
 			( from file in justReadConfigFiles
-				where _descriptorFiles.SingleOrDefault((ServiceDescriptorFile known) => known.FileName == file.FileName) == null
+				where _descriptorFiles.SingleOrDefault(known => known.FileName == file.FileName) == null
 				select file).ToList().ForEach(delegate(ServiceDescriptorFile newFile)
 			{
 				if (!_justStartingUp)
@@ -199,14 +199,13 @@ namespace NationalInstruments.Skyline.ServiceManager.Actors
 		private void ProcessChangedDescriptorFiles(ImmutableList<ServiceDescriptorFile> justReadConfigFiles)
 		{
 			( from file in justReadConfigFiles
-				where _descriptorFiles.SingleOrDefault((ServiceDescriptorFile known) => known.FileName == file.FileName && known.Hash != file.Hash) != null
+				where _descriptorFiles.SingleOrDefault(known => known.FileName == file.FileName && known.Hash != file.Hash) != null
 				select file).ToList().ForEach(delegate(ServiceDescriptorFile changedFile)
 			{
 				TraceLogger.Info($"Detected changed descriptor file {changedFile.FileName}");
 				// The stored entry is replaced rather than edited, so later passes compare against
 				// the new hash.
-				ServiceDescriptorFile item = _descriptorFiles.Single((ServiceDescriptorFile file) => file.FileName == changedFile.FileName);
-				_descriptorFiles.Remove(item);
+				_descriptorFiles.Remove(_descriptorFiles.Single(file => file.FileName == changedFile.FileName));
 				_descriptorFiles.Add(changedFile);
 				_serviceManager.Tell(new DescriptorFileChange(DescriptorFileChange.ChangeType.UpdatedFile, changedFile));
 			});
@@ -219,7 +218,7 @@ namespace NationalInstruments.Skyline.ServiceManager.Actors
 		private void ProcessDeletedDescriptorFiles(ImmutableList<ServiceDescriptorFile> files)
 		{
 			( from knownFile in _descriptorFiles
-				where files.SingleOrDefault((ServiceDescriptorFile file) => file.FileName == knownFile.FileName) == null
+				where files.SingleOrDefault(file => file.FileName == knownFile.FileName) == null
 				select knownFile).ToList().ForEach(delegate(ServiceDescriptorFile deletedFile)
 			{
 				TraceLogger.Info($"Detected deleted descriptor file {deletedFile.FileName}");
