@@ -361,13 +361,13 @@ namespace NationalInstruments.Skyline.ServiceManager.Actors
         string path;
         if (group.Properties.TryGetValue(skylineExePropertiesKey, out path))
         {
-          bool isPathWasRelative = false;
+          bool pathWasRelative = false;
           // A relative executable path is resolved against the application directory and, if the
           // file exists, written back as absolute so later users need not resolve it again.
           if (!Path.IsPathRooted(path))
           {
             path = Path.Combine(SkylinePathConstants.ApplicationDirectory, path);
-            isPathWasRelative = true;
+            pathWasRelative = true;
           }
 
           if (!File.Exists(path))
@@ -375,7 +375,7 @@ namespace NationalInstruments.Skyline.ServiceManager.Actors
             validationMessages.Add("Property \"" + skylineExePropertiesKey + "\" must be set to valid executable:");
             validationMessages.Add("\"" + path + "\" does not exist.");
           }
-          else if (isPathWasRelative)
+          else if (pathWasRelative)
           {
             group.Properties[skylineExePropertiesKey] = path;
           }

@@ -219,15 +219,15 @@ namespace NationalInstruments.Skyline.ServiceManager.Actors
         {
             // Copy the descriptor
             // Get bytes from install folder
-            var tempFileNaame = Path.Combine(SkylinePathConstants.ServiceDescriptorInstallationDirectory, fullName);
+            var installFileName = Path.Combine(SkylinePathConstants.ServiceDescriptorInstallationDirectory, fullName);
             // Only the leaf name is kept, so descriptors from install subdirectories land flat in
             // the config folder and same-named files from different subdirectories overwrite each
             // other.
             var justFileName = Path.GetFileName(fullName); // Resolves the subdirectory installation option (MNG-13360)
-            var fileName = Path.Combine(SkylinePathConstants.ServiceDescriptorsConfigurationDirectory, justFileName);
-            var bytes = File.ReadAllBytes(tempFileNaame);
+            var configFileName = Path.Combine(SkylinePathConstants.ServiceDescriptorsConfigurationDirectory, justFileName);
+            var bytes = File.ReadAllBytes(installFileName);
             // Write bytes to config folder.
-            File.WriteAllBytes(fileName, bytes);
+            File.WriteAllBytes(configFileName, bytes);
         }
 
         /// <summary>

@@ -91,7 +91,7 @@ namespace NationalInstruments.Skyline.ServiceManager.Actors
 
             // Subscribing here means every snapshot from the tracker reaches the handler that
             // decides how many instances to launch; PostStop ends the subscription.
-            _serviceStateTracker.Tell(new NationalInstruments.Skyline.ServiceManager.Actors.ServiceStateTracker.SubscribeToSnapshotUpdates());
+            _serviceStateTracker.Tell(new ServiceStateTracker.SubscribeToSnapshotUpdates());
             // Asking all services for their status lets copies that are already running report in,
             // so that leftover copies this coordinator does not track can be found and shut down.
             PublishBroadcast(new SvcMgrSendServiceStatusRequestBroadcast());
@@ -187,7 +187,7 @@ namespace NationalInstruments.Skyline.ServiceManager.Actors
 
         private void Handle(ServiceLauncher.ServiceHasStoppedNotification message)
         {
-            var instance = _instancesOfMyServiceGroup.SingleOrDefault(instance1 => instance1.ServiceGuid == message.ServiceGuid);
+            var instance = _instancesOfMyServiceGroup.SingleOrDefault(i => i.ServiceGuid == message.ServiceGuid);
             if (instance != null)
             {
                 instance.ServiceState = ServiceState.DEAD;

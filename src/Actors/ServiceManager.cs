@@ -112,11 +112,11 @@ namespace NationalInstruments.Skyline.ServiceManager.Actors
             RsaKeyParameters publicKey = (RsaKeyParameters)DotNetUtilities.GetRsaPublicKey(rsa);
             using (TextWriter publicPemWriter = new StringWriter())
             {
-                PemWriter pWrtPub = new PemWriter(publicPemWriter);
-                pWrtPub.WriteObject(publicKey);
+                PemWriter pemWriter = new PemWriter(publicPemWriter);
+                pemWriter.WriteObject(publicKey);
                 // Flushes the PEM writer so that all of its output is in the StringWriter before
                 // ToString reads it.
-                pWrtPub.Writer.Flush();
+                pemWriter.Writer.Flush();
                 return publicPemWriter.ToString();
             }
         }

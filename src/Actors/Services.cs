@@ -45,16 +45,16 @@ namespace NationalInstruments.Skyline.ServiceManager.Actors
 			// failing on a duplicate child name.
 			if (_namedServiceNames.Add(message.Descriptor.Name))
 			{
-				IActorRef value = Context.ActorOf(Props.Create(() => new NamedService(message.Descriptor, _serviceStateTracker)), message.Descriptor.Name);
-				Context.Parent.Tell(new ServiceManager.AddServiceGroupType(message.Descriptor.Name, value));
+				IActorRef namedService = Context.ActorOf(Props.Create(() => new NamedService(message.Descriptor, _serviceStateTracker)), message.Descriptor.Name);
+				Context.Parent.Tell(new ServiceManager.AddServiceGroupType(message.Descriptor.Name, namedService));
 			}
 			else
 			{
 				// A duplicate is reported on the console and the trace log and otherwise ignored;
 				// the first descriptor with that name stays in effect.
-				string text = $"Two service descriptor files contain the service name '{message.Descriptor.Name}' on node '{ManagedServiceBase.NodeName}'";
-				ServiceManager.NetConsoleDisplay.Tell("ERROR: " + text, null);
-				TraceLogger.Error(text);
+				string error = $"Two service descriptor files contain the service name '{message.Descriptor.Name}' on node '{ManagedServiceBase.NodeName}'";
+				ServiceManager.NetConsoleDisplay.Tell("ERROR: " + error, null);
+				TraceLogger.Error(error);
 			}
 		}
 	}

@@ -119,11 +119,11 @@ namespace NationalInstruments.Skyline.ServiceManager.Internal
             }
         }
 
-        private void HandleProcessExited(object object_, EventArgs eventArgs)
+        private void HandleProcessExited(object sender, EventArgs eventArgs)
         {
             // Captured before raising Exited so handlers can read the exit code.
             ExitCode = _process.ExitCode;
-            Exited(object_, eventArgs);
+            Exited(sender, eventArgs);
         }
 
         protected virtual void Dispose(bool disposing)

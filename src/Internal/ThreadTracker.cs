@@ -55,9 +55,9 @@ namespace NationalInstruments.Skyline.ServiceManager.Internal
             }
          }
 
-         // -1 means wait without limit; any other value is a bound in milliseconds, and the wait
-         // returns silently when it expires.
-         if (millisecondsTimeout == -1)
+         // Timeout.Infinite means wait without limit; any other value is a bound in milliseconds,
+         // and the wait returns silently when it expires.
+         if (millisecondsTimeout == Timeout.Infinite)
          {
             _doneEvent.Wait();
          }
